@@ -59,7 +59,7 @@ namespace AutoUpdate
                 Application.Exit();
                 return;
             }
-            string url_download = "https://codeload.github.com/norvira/" + projectUpdate + "/zip/refs/heads/main";
+            string url_download = (Environment.GetEnvironmentVariable("CODELOAD_URL") ?? "https://codeload.github.com") + "/norvira/" + projectUpdate + "/zip/refs/heads/main";
             path_zip = Application.StartupPath + "\\updated\\updated.zip";
             path_extract = Application.StartupPath + "\\updated";
 

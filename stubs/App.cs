@@ -1,0 +1,20 @@
+// Stand-in for the application that AutoUpdate updates. Built with mcs twice:
+// -define:NEW for the newer build in the archive, without it for the installed one.
+// When started it writes which build it is to started.txt beside itself.
+using System.IO;
+using System.Reflection;
+
+[assembly: AssemblyTrademark("norvira/demo")]
+
+class App
+{
+    static void Main()
+    {
+#if NEW
+        string build = "new";
+#else
+        string build = "old";
+#endif
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "started.txt"), build);
+    }
+}
