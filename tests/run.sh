@@ -24,9 +24,8 @@ fresh() {
     T=$(mktemp -d); layout "$T/app" "$T/root"
 }
 
-# run [ARGS]: serves T's root (codeload.py ARGS) and starts the updater in T's app folder (pid UPD).
+# run: starts the updater in T's app folder (pid UPD).
 run() {
-    serve "$T/root" "$@"
     (update "$T/app") & UPD=$!
 }
 
@@ -39,11 +38,20 @@ click() {
     done
 }
 
-fresh; run
+fresh; serve "$T/root"; run
 waitfor '[ -d $T/app/updated/demo-main ]'; click
 check update 'cmp -s $T/app/demo.exe $STUBS/bin/new.exe' '[ -f $T/app/data/notes.txt ]' '[ ! -e $T/app/AutoUpdate.exe_ ]' \
     '[ ! -d $T/app/updated ]' '! kill -0 $UPD 2>/dev/null' 'waitfor "grep -sqx new $T/app/started.txt"'
 kill $STUB
+
+# The download goes through the proxy of data/proxy.txt, with credentials and without; codeload.invalid is reached only so.
+for creds in user:pass ""; do
+    fresh; serve "$T/root" $creds; mkdir "$T/app/data"
+    printf "127.0.0.1:$PORT${creds:+:$creds}" > "$T/app/data/proxy.txt"
+    CODELOAD_URL=http://codeload.invalid run
+    check "proxy ${creds:-without credentials}" 'waitfor "[ -d $T/app/updated/demo-main ]"'
+    kill $UPD $STUB
+done
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
