@@ -1,10 +1,13 @@
 // Stand-in for the application that AutoUpdate updates. Built with mcs twice:
-// -define:NEW for the newer build in the archive, without it for the installed one.
+// -define:NEW for the newer build in the archive, without it for the installed one;
+// -define:NOMARK leaves out the trademark that names its project.
 // When started it writes which build it is to started.txt beside itself.
 using System.IO;
 using System.Reflection;
 
+#if !NOMARK
 [assembly: AssemblyTrademark("norvira/demo")]
+#endif
 
 class App
 {

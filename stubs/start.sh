@@ -9,7 +9,8 @@ EXE=$STUBS/../src/bin/Debug/AutoUpdate.exe
 build() {
     xbuild /nologo /verbosity:quiet "$STUBS/../src/AutoUpdate.csproj" || return 1
     mkdir -p "$STUBS/bin"
-    mcs -out:"$STUBS/bin/old.exe" "$STUBS/App.cs" && mcs -define:NEW -out:"$STUBS/bin/new.exe" "$STUBS/App.cs"
+    mcs -out:"$STUBS/bin/old.exe" "$STUBS/App.cs" && mcs -define:NEW -out:"$STUBS/bin/new.exe" "$STUBS/App.cs" &&
+        mcs -define:NOMARK -out:"$STUBS/bin/nomark.exe" "$STUBS/App.cs"
 }
 
 # layout APP ROOT: APP holds AutoUpdate.exe and the old demo.exe; ROOT/norvira/demo the new one, a data file and AutoUpdate.exe.

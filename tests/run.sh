@@ -29,10 +29,10 @@ run() {
     (update "$T/app") & UPD=$!
 }
 
-# click: clicks where the button shows until the updater exits, for up to 30 s.
+# click [N]: clicks where the button shows until the updater exits, N times at the most (30).
 click() {
     waitfor 'W=$(xdotool search --name "^Auto Update$")' || return
-    for i in $(seq 30); do
+    for i in $(seq ${1:-30}); do
         kill -0 $UPD 2>/dev/null || return
         xdotool mousemove --window $W 278 93 click 1; sleep 1
     done
@@ -52,6 +52,25 @@ for creds in user:pass ""; do
     check "proxy ${creds:-without credentials}" 'waitfor "[ -d $T/app/updated/demo-main ]"'
     kill $UPD $STUB
 done
+
+# Its own exe stays when the archive's differs; the archive's copy lands as AutoUpdate.exe_.
+fresh; echo >> "$T/root/norvira/demo/AutoUpdate.exe"; serve "$T/root"; run
+waitfor '[ -d $T/app/updated/demo-main ]'; click
+check "own exe" 'cmp -s $T/app/AutoUpdate.exe $EXE' 'cmp -s $T/app/AutoUpdate.exe_ $T/root/norvira/demo/AutoUpdate.exe'
+kill $STUB
+
+# A failed download (404) extracts nothing and shows no button.
+fresh; rm -r "$T/root/norvira"; serve "$T/root"; run
+waitfor 'grep -sq " 404 " $T/root/requests.log'; click 3
+check "failed download" '! ls -d $T/app/updated/*/ 2>/dev/null' 'kill -0 $UPD'
+kill $UPD $STUB
+
+# refused: a message box opens; after Return the updater exits by itself and made no updated/.
+refused() {
+    run; waitfor 'xdotool search --name "^OK$"' >/dev/null && xdotool key Return
+    waitfor '! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
+}
+check "no target" 'fresh; rm $T/app/demo.exe; refused' 'fresh; cp $STUBS/bin/nomark.exe $T/app/demo.exe; refused'
 
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
