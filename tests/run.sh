@@ -67,8 +67,8 @@ kill $UPD $STUB
 
 # refused: a message box opens; after Return the updater exits by itself and made no updated/.
 refused() {
-    run; waitfor 'xdotool search --name "^OK$"' >/dev/null && xdotool key Return
-    waitfor '! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
+    run; waitfor 'xdotool search --name "^OK$"' >/dev/null && xdotool key Return &&
+        waitfor '! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
 }
 check "no target" 'fresh; rm $T/app/demo.exe; refused' 'fresh; cp $STUBS/bin/nomark.exe $T/app/demo.exe; refused'
 
