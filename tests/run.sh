@@ -2,6 +2,8 @@
 # The project's tests, through the real AutoUpdate.exe under Mono: xvfb-run -a tests/run.sh
 . "$(dirname "$0")/../stubs/start.sh"
 build > /dev/null || exit 1
+# One client holds the display, so that Xvfb never resets (and refuses an updater's connection) between two updaters.
+xdotool sleep 600 & HOLD=$!
 passed=0 failed=0
 
 # check NAME CONDITION...: counts a test as passed when every condition holds.
@@ -66,11 +68,13 @@ check "failed download" '! ls -d $T/app/updated/*/ 2>/dev/null' 'kill -0 $UPD'
 kill $UPD $STUB
 
 # refused: a message box opens; after Return the updater exits by itself and made no updated/.
+# With no window manager the key goes to the window under the pointer: the box's OK button.
 refused() {
-    run; waitfor 'xdotool search --name "^OK$"' >/dev/null && xdotool key Return &&
+    run; waitfor 'OK=$(xdotool search --name "^OK$")' && xdotool mousemove --window $OK 5 5 key Return &&
         waitfor '! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
 }
 check "no target" 'fresh; rm $T/app/demo.exe; refused' 'fresh; cp $STUBS/bin/nomark.exe $T/app/demo.exe; refused'
 
+kill $HOLD
 echo "$passed passed, $failed failed"
 [ $failed = 0 ]
