@@ -68,10 +68,10 @@ check "failed download" '! ls -d $T/app/updated/*/ 2>/dev/null' 'kill -0 $UPD'
 kill $UPD $STUB
 
 # refused: a message box opens; after Return the updater exits by itself and made no updated/.
-# With no window manager the key goes to the window under the pointer: the box's OK button.
+# With no window manager the key goes to the window under the pointer, the box's OK button, once the box is placed.
 refused() {
-    run; waitfor 'OK=$(xdotool search --name "^OK$")' && xdotool mousemove --window $OK 5 5 key Return &&
-        waitfor '! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
+    run; waitfor 'OK=$(xdotool search --onlyvisible --name "^OK$")' &&
+        waitfor 'xdotool mousemove --window $OK 5 5 key Return 2>/dev/null; ! kill -0 $UPD 2>/dev/null' && [ ! -d $T/app/updated ]
 }
 check "no target" 'fresh; rm $T/app/demo.exe; refused' 'fresh; cp $STUBS/bin/nomark.exe $T/app/demo.exe; refused'
 
