@@ -30,11 +30,12 @@ class Handler(BaseHTTPRequestHandler):
                 for name in files:
                     path = os.path.join(dir, name)
                     zip.write(path, m[2] + "-" + m[3] + "/" + os.path.relpath(path, folder))
+        body = data.getvalue()
         self.send_response(200)
         self.send_header("Content-Type", "application/zip")
-        self.send_header("Content-Length", str(len(data.getvalue())))
+        self.send_header("Content-Length", str(len(body)))
         self.end_headers()
-        self.wfile.write(data.getvalue())
+        self.wfile.write(body)
 
 
 HTTPServer(("127.0.0.1", PORT), Handler).serve_forever()
