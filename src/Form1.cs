@@ -89,7 +89,11 @@ namespace AutoUpdate
                 catch { }
                 if (!isProxy)
                 {
-                    webClient.Proxy = new WebProxy(proxyData.Split(':')[0], int.Parse(proxyData.Split(':')[1]));
+                    try
+                    {
+                        webClient.Proxy = new WebProxy(proxyData.Split(':')[0], int.Parse(proxyData.Split(':')[1]));
+                    }
+                    catch { }
                 }
             }
             webClient.DownloadProgressChanged += WebClient_DownloadProgressChanged;
