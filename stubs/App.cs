@@ -1,4 +1,4 @@
-// Stand-in for the application that AutoUpdate updates. Built with mcs twice:
+// Stand-in for the application that AutoUpdate updates. Built with mcs three ways:
 // -define:NEW for the newer build in the archive, without it for the installed one;
 // -define:NOMARK leaves out the trademark that names its project.
 // When started it writes which build it is to started.txt beside itself.
