@@ -149,14 +149,14 @@ namespace AutoUpdate
         {
             while (true)
             {
-                bool flag = true;
+                bool isClosed = true;
                 Process[] processesByName = Process.GetProcessesByName(EXENAME);
                 foreach (Process process in processesByName)
                 {
-                    flag = false;
+                    isClosed = false;
                     process.Kill();
                 }
-                if (flag)
+                if (isClosed)
                 {
                     break;
                 }
