@@ -114,8 +114,7 @@ namespace AutoUpdate
             {
                 byte[] fileBytes = File.ReadAllBytes(filePath);
                 byte[] hashBytes = MD5.Create().ComputeHash(fileBytes);
-                string md5Hash = BitConverter.ToString(hashBytes).Replace("-", string.Empty).ToLower();
-                return md5Hash;
+                return BitConverter.ToString(hashBytes).Replace("-", string.Empty).ToLower();
             }
             catch (IOException ex)
             {
@@ -165,8 +164,7 @@ namespace AutoUpdate
             string[] dirs = Directory.GetDirectories(path_extract);
             for (int i = 0; i < dirs.Length; i++)
             {
-                string dir = dirs[i];
-                Copy(dir, Application.StartupPath);
+                Copy(dirs[i], Application.StartupPath);
             }
             Directory.Delete(path_extract, true);
             Process.Start(EXENAME + ".exe");
